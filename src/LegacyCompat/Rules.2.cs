@@ -1,0 +1,4 @@
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+
+namespace LegacyCompat;
