@@ -86,5 +86,5 @@ namespace LegacyCompat
     /// <summary>
     /// MatchedRule is nullable, so a finding can record a status without any rule attached.
     /// </summary>
-    public record ReferenceFinding(string MemberDescription, ReferenceStatus Status, MigrationRule? MatchedRule);
+    public record ReferenceFinding(string MemberDescription, ReferenceStatus Status, MigrationRule? MatchedRule = null);
 }

@@ -320,7 +320,7 @@ public static class RuleEngine
                 // old return type.
                 var matchedRule =
                     Rules.All.FirstOrDefault(r =>
-                        r.Strategy is StrategyKind.TrailingArgAppend or StrategyKind.TrailingArgAppendCtor or StrategyKind.InsertedConstantArg &&
+                        r.Strategy is StrategyKind.TrailingConstantArg or StrategyKind.TrailingOutScratchArg or StrategyKind.InsertedConstantArg &&
                         r.DeclaringTypeName == methodRef.DeclaringType.Name &&
                         r.MemberName == methodRef.Name &&
                         r.OldParamTypeFullNames is not null &&
@@ -484,7 +484,7 @@ public static class RuleEngine
 
         // Strategies run in this fixed order regardless of the input order; within one strategy,
         // rules keep their input order.
-        foreach (var rule in all.Where(r => r.Strategy is StrategyKind.TrailingArgAppend or StrategyKind.TrailingArgAppendCtor))
+        foreach (var rule in all.Where(r => r.Strategy is StrategyKind.TrailingConstantArg or StrategyKind.TrailingOutScratchArg))
         {
             // A rule is recorded only if it rewrote at least one site; a rule whose game target is
             // missing returns 0 and is left out silently. An UnsupportedTransformException from
