@@ -27,7 +27,7 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
-        public void LogError(object data) => Console.WriteLine($"[Error  :{SourceName}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info:{SourceName}] {data}");
+        public void LogError(object data) => Console.WriteLine($"[Error:{SourceName}] {data}");
     }
 }

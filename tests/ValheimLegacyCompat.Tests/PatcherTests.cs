@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using LegacyCompat;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
@@ -39,8 +40,8 @@ namespace ValheimLegacyCompat.Tests
             Assert.Contains("SHORT-CIRCUITED", poc);
 
             string plainMod = Path.Combine(Game.Plugins, "PlainMod", "PlainMod.dll");
-            Assert.Contains($"Assembly.LoadFile called with: {plainMod}", CaptureConsole(() => Assembly.LoadFile(plainMod)));
-            Assert.Contains("[Info   :LegacyCompatPoc] PoC discovered: Patch() callback fired", CaptureConsole(() => LegacyCompatPocPatcher.Patch(null)));
+            Assert.Matches($@"\[Info:LegacyCompatPoc\] \[MechanismA #\d+\] Assembly\.LoadFile called with: {Regex.Escape(plainMod)}", CaptureConsole(() => Assembly.LoadFile(plainMod)));
+            Assert.Contains("[Info:LegacyCompatPoc] PoC discovered: Patch() callback fired", CaptureConsole(() => LegacyCompatPocPatcher.Patch(null)));
             Assert.Empty(LegacyCompatPocPatcher.TargetDLLs);
         }
 
