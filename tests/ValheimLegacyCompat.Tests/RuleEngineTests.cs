@@ -54,7 +54,7 @@ namespace ValheimLegacyCompat.Tests
 
             Assert.Equal(new[]
                 {
-                    ("SearsCatalog.PieceTablePatch", "PieceTable", "SetCategory", (string?)"VAL1-PieceTableSetCategory-HarmonyDisambig-002"),
+                    ("SearsCatalog.PieceTablePatch", "PieceTable", "SetCategory", (string)"VAL1-PieceTableSetCategory-HarmonyDisambig-002"),
                     ("ValheimCuisine.ValheimCuisinePlugin/CategoryPatch", "PieceTable", "SetCategory", null),
                     ("ValheimCuisine.ValheimCuisinePlugin/StaffEitrReduction_Patch", "Attack", "GetAttackEitr", "VAL1-AttackGetAttackEitr-HarmonyDisambig-001"),
                 },
