@@ -862,11 +862,11 @@ public static class RuleEngine
     {
         var realType = gameModule.GetTypes().FirstOrDefault(t => t.Name == rule.DeclaringTypeName);
         if (realType is null) return 0;
-        // For .ctor the old parameters must also form a prefix of the new ones. For ordinary
-        // methods only name and count are compared, so the first method with that count is taken.
+        // The old parameters must also form a prefix of the new ones, so an overload with the
+        // same count but other leading parameter types is not taken.
         var realMethod = rule.MemberName == ".ctor"
             ? realType.Methods.FirstOrDefault(m => m.IsConstructor && m.Parameters.Count == rule.NewParamCount && MatchesOldPrefix(m, rule))
-            : realType.Methods.FirstOrDefault(m => m.Name == rule.MemberName && m.Parameters.Count == rule.NewParamCount);
+            : realType.Methods.FirstOrDefault(m => m.Name == rule.MemberName && m.Parameters.Count == rule.NewParamCount && MatchesOldPrefix(m, rule));
         if (realMethod is null) return 0;
         var newMethodRef = module.ImportReference(realMethod);
 

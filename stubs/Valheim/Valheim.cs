@@ -37,6 +37,14 @@ public class Character : MonoBehaviour { }
 public class ItemDrop : MonoBehaviour
 {
     public class ItemData { }
+
+#if LEGACY
+    public static void OnCreateNew(GameObject go) { }
+#else
+    public static void OnCreateNew(ItemDrop item, bool cheated) { }
+
+    public static void OnCreateNew(GameObject go, bool cheated) { }
+#endif
 }
 
 public class Attack

@@ -67,7 +67,7 @@ namespace ValheimLegacyCompat.Tests
             {
                 "VAL1-AttackGetAttackEitr-HarmonyDisambig-001", "VAL1-ConsoleCommandCtor-002", "VAL1-CookingStationGetSlot-001",
                 "VAL1-CuisineFreydisPostfix-NullGuard-001", "VAL1-EffectListCreate-001", "VAL1-EnvManGetBiome-001",
-                "VAL1-InventoryChanged-001", "VAL1-PieceTableAvailablePieces-001", "VAL1-PieceTableSetCategory-HarmonyDisambig-002",
+                "VAL1-InventoryChanged-001", "VAL1-ItemDropOnCreateNew-001", "VAL1-PieceTableAvailablePieces-001", "VAL1-PieceTableSetCategory-HarmonyDisambig-002",
                 "VAL1-ZRoutedRpcEverybody-LiteralFieldInline-001",
             }, RuleEngine.FixableRuleIds(findings, harmonyFindings));
         }
@@ -97,6 +97,11 @@ namespace ValheimLegacyCompat.Tests
             Assert.Equal(new[] { OpCodes.Ldloca_S, OpCodes.Initobj, OpCodes.Ldloc }, create.Take(3).Select(i => i.OpCode));
             Assert.Equal("ZDOID", ((VariableDefinition)create[0].Operand).VariableType.FullName);
             Assert.Equal(6, ((MethodReference)create[3].Operand).Parameters.Count);
+
+            // Of the two overloads with two parameters, the one that keeps the old GameObject first.
+            var onCreateNew = CallSite(Method(mod, "DropLog"), "OnCreateNew", 1);
+            Assert.Equal(OpCodes.Ldc_I4_0, onCreateNew[0].OpCode);
+            Assert.Equal("System.Void ItemDrop::OnCreateNew(UnityEngine.GameObject,System.Boolean)", ((MethodReference)onCreateNew[1].Operand).FullName);
             // The import reuses the mod's own reference to the game assembly.
             Assert.Single(mod.AssemblyReferences, r => r.Name == "assembly_valheim");
         }

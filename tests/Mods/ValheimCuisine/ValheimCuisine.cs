@@ -22,6 +22,8 @@ namespace ValheimCuisine
             return m_effects.Create(default(Vector3), default(Quaternion), parent, 1f, 0);
         }
 
+        public static void DropLog(GameObject log) => ItemDrop.OnCreateNew(log);
+
         public Terminal.ConsoleCommand RegisterCommand(Terminal.ConsoleEvent action)
             => new Terminal.ConsoleCommand("cuisine", "lists the recipes", action, false, false, false, false, false, null, false, false, false);
 
