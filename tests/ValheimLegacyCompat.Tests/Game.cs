@@ -22,6 +22,7 @@ namespace ValheimLegacyCompat.Tests
         public static readonly string Core = Path.Combine(Root, "BepInEx", "core");
         public static readonly string Plugins = Path.Combine(Root, "BepInEx", "plugins");
         public static readonly string LegacyMod = Path.Combine(Plugins, "ValheimCuisine", "ValheimCuisine.dll");
+        public static readonly string PlainMod = Path.Combine(Plugins, "PlainMod", "PlainMod.dll");
         public static readonly ModuleDefinition Module = ReadModule(Path.Combine(Managed, "assembly_valheim.dll"));
         private static bool _started;
 

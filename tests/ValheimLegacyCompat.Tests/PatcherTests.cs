@@ -39,8 +39,7 @@ namespace ValheimLegacyCompat.Tests
             Assert.Single(poc.Split('\n'), l => l.Contains("Mechanism A install SUCCEEDED"));
             Assert.Contains("SHORT-CIRCUITED", poc);
 
-            string plainMod = Path.Combine(Game.Plugins, "PlainMod", "PlainMod.dll");
-            Assert.Matches($@"\[Info:LegacyCompatPoc\] \[MechanismA #\d+\] Assembly\.LoadFile called with: {Regex.Escape(plainMod)}", CaptureConsole(() => Assembly.LoadFile(plainMod)));
+            Assert.Matches($@"\[Info:LegacyCompatPoc\] \[MechanismA #\d+\] Assembly\.LoadFile called with: {Regex.Escape(Game.PlainMod)}", CaptureConsole(() => Assembly.LoadFile(Game.PlainMod)));
             Assert.Contains("[Info:LegacyCompatPoc] PoC discovered: Patch() callback fired", CaptureConsole(() => LegacyCompatPocPatcher.Patch(null)));
             Assert.Empty(LegacyCompatPocPatcher.TargetDLLs);
         }
@@ -96,7 +95,6 @@ namespace ValheimLegacyCompat.Tests
         public void WhatNeedsNoRepairOrIsRefusedLoadsFromItsOwnPath()
         {
             Game.Start();
-            string plainMod = Path.Combine(Game.Plugins, "PlainMod", "PlainMod.dll");
             string outsidePlugins = WriteRenamedLegacyMod(Path.Combine(Game.Root, "BepInEx", "patchers"), "OutsideMod", mod => { });
             string refused = WriteRenamedLegacyMod(Game.Plugins, "RefusedMod", mod =>
             {
@@ -105,7 +103,7 @@ namespace ValheimLegacyCompat.Tests
                 load.OpCode = OpCodes.Ldsflda;
             });
 
-            foreach (var path in new[] { plainMod, outsidePlugins, refused })
+            foreach (var path in new[] { Game.PlainMod, outsidePlugins, refused })
                 Assert.Equal(path, Assembly.LoadFile(path).Location);
             Assert.Contains("UNSUPPORTED TRANSFORMATION", Diagnostics("poc_diagnostic_*.log"));
         }

@@ -75,7 +75,7 @@ namespace ValheimLegacyCompat.Tests
         [Fact]
         public void ScanOfAModThatMatchesTheGameIsFullyCurrent()
         {
-            using var mod = Game.ReadModule(Path.Combine(Game.Plugins, "PlainMod", "PlainMod.dll"));
+            using var mod = Game.ReadModule(Game.PlainMod);
             var (findings, harmonyFindings) = RuleEngine.ScanModule(mod, Game.Module);
             Assert.True(RuleEngine.IsFullyCurrent(findings, harmonyFindings));
             Assert.False(RuleEngine.HasFixable(findings, harmonyFindings));
@@ -242,7 +242,7 @@ namespace ValheimLegacyCompat.Tests
         {
             string plugins = Path.Combine(Path.GetTempPath(), "lc-plugins-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(plugins, "Package", "lib", "deep"));
-            File.Copy(Path.Combine(Game.Plugins, "PlainMod", "PlainMod.dll"), Path.Combine(plugins, "Package", "lib", "PlainMod.dll"));
+            File.Copy(Game.PlainMod, Path.Combine(plugins, "Package", "lib", "PlainMod.dll"));
             File.Copy(Game.LegacyMod, Path.Combine(plugins, "Package", "lib", "deep", "ValheimCuisine.dll"));
 
             using var resolver = RuleEngine.BuildResolver(Game.Managed, Game.Core, plugins);
