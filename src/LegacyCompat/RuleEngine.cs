@@ -778,6 +778,17 @@ public static class RuleEngine
                     if (argStarts is null)
                         throw new UnsupportedTransformException(
                             $"{type.Name}.{method.Name}: cannot safely insert argument for {rule.RuleId} — {error}");
+                    // The walk is linear, so it holds only where the IL runs straight from the
+                    // insertion point to the call. A conditional expression in that range branches
+                    // inside it or jumps into it, and is refused.
+                    int from = argStarts[rule.InsertionIndex];
+                    for (int k = from; k <= i; k++)
+                    {
+                        if (k < i && il[k].OpCode.FlowControl is FlowControl.Branch or FlowControl.Cond_Branch ||
+                            k > from && il.Any(o => o.Operand == il[k] || o.Operand is Instruction[] targets && targets.Contains(il[k])))
+                            throw new UnsupportedTransformException(
+                                $"{type.Name}.{method.Name}: cannot safely insert argument for {rule.RuleId} — control flow enters or leaves the argument range");
+                    }
 
                     var ilp = method.Body.GetILProcessor();
                     var insertBefore = il[argStarts[rule.InsertionIndex]];
@@ -892,6 +903,17 @@ public static class RuleEngine
                 var ilp = method.Body.GetILProcessor();
                 foreach (var arg in rule.NewTrailingArgs)
                     EmitArg(ilp, instr, method, module, gameModule, arg);
+                // Branches and switch cases that targeted the call, such as the end of a
+                // conditional last argument, now land on the first new argument, which is il[i].
+                foreach (var other in il)
+                {
+                    if (other.Operand == instr)
+                        other.Operand = il[i];
+                    else if (other.Operand is Instruction[] targets)
+                        for (int k = 0; k < targets.Length; k++)
+                            if (targets[k] == instr)
+                                targets[k] = il[i];
+                }
                 instr.Operand = newMethodRef;
                 patched++;
                 changed = true;

@@ -99,9 +99,12 @@ namespace ValheimLegacyCompat.Tests
             Assert.Equal(6, ((MethodReference)create[3].Operand).Parameters.Count);
 
             // Of the two overloads with two parameters, the one that keeps the old GameObject first.
-            var onCreateNew = CallSite(Method(mod, "DropLog"), "OnCreateNew", 1);
+            var dropLog = Method(mod, "DropLog");
+            var onCreateNew = CallSite(dropLog, "OnCreateNew", 1);
             Assert.Equal(OpCodes.Ldc_I4_0, onCreateNew[0].OpCode);
             Assert.Equal("System.Void ItemDrop::OnCreateNew(UnityEngine.GameObject,System.Boolean)", ((MethodReference)onCreateNew[1].Operand).FullName);
+            // The conditional argument's jump to the call now lands on the pushed constant.
+            Assert.Same(onCreateNew[0], dropLog.Body.Instructions.Single(i => i.OpCode == OpCodes.Br || i.OpCode == OpCodes.Br_S).Operand);
             // The import reuses the mod's own reference to the game assembly.
             Assert.Single(mod.AssemblyReferences, r => r.Name == "assembly_valheim");
         }
@@ -137,6 +140,19 @@ namespace ValheimLegacyCompat.Tests
 
             var ex = Assert.Throws<RuleEngine.UnsupportedTransformException>(() => RuleEngine.ApplyAllApplicableRules(mod, Game.Module, Rules.All));
             Assert.Contains("ran off the start of the method body", ex.Message);
+
+            // A conditional expression as the argument at the insertion point: the walk back from
+            // the call cannot see that two paths push it.
+            using var conditional = Game.ReadLegacyMod();
+            var body = Method(conditional, "RegisterCommand").Body;
+            var ilp = body.GetILProcessor();
+            var fetcher = body.Instructions.Single(i => i.OpCode == OpCodes.Ldnull);
+            ilp.InsertBefore(fetcher, ilp.Create(OpCodes.Ldarg_1));
+            ilp.InsertBefore(fetcher, ilp.Create(OpCodes.Brtrue, fetcher));
+            ilp.InsertBefore(fetcher, ilp.Create(OpCodes.Ldnull));
+            ilp.InsertBefore(fetcher, ilp.Create(OpCodes.Br, fetcher.Next));
+            ex = Assert.Throws<RuleEngine.UnsupportedTransformException>(() => RuleEngine.ApplyAllApplicableRules(conditional, Game.Module, Rules.All));
+            Assert.Contains("control flow enters or leaves the argument range", ex.Message);
         }
 
         [Fact]

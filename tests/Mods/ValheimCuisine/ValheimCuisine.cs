@@ -22,7 +22,7 @@ namespace ValheimCuisine
             return m_effects.Create(default(Vector3), default(Quaternion), parent, 1f, 0);
         }
 
-        public static void DropLog(GameObject log) => ItemDrop.OnCreateNew(log);
+        public static void DropLog(GameObject log, bool burnt) => ItemDrop.OnCreateNew(burnt ? null : log);
 
         public Terminal.ConsoleCommand RegisterCommand(Terminal.ConsoleEvent action)
             => new Terminal.ConsoleCommand("cuisine", "lists the recipes", action, false, false, false, false, false, null, false, false, false);
