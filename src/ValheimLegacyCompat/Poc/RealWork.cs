@@ -319,8 +319,9 @@ namespace ValheimLegacyCompat.Poc
             {
                 // The assembly is read from the bytes already in memory, so the hash and the
                 // rewrite cover the same content.
+                using (var resolver = BuildSharedResolver())
                 using (var inputStream = new MemoryStream(originalBytes))
-                using (var assembly = AssemblyDefinition.ReadAssembly(inputStream, new ReaderParameters { AssemblyResolver = BuildSharedResolver() }))
+                using (var assembly = AssemblyDefinition.ReadAssembly(inputStream, new ReaderParameters { AssemblyResolver = resolver }))
                 {
                     // The identity is captured before any rule runs and compared with the
                     // rewritten assembly later.
@@ -379,8 +380,9 @@ namespace ValheimLegacyCompat.Poc
             {
                 // The written bytes are parsed again as a separate definition. Its identity must
                 // match, and a fresh scan must find nothing fixable, or the copy is discarded.
+                using (var reResolver = BuildSharedResolver())
                 using (var reInputStream = new MemoryStream(transformedBytes))
-                using (var transformed = AssemblyDefinition.ReadAssembly(reInputStream, new ReaderParameters { AssemblyResolver = BuildSharedResolver() }))
+                using (var transformed = AssemblyDefinition.ReadAssembly(reInputStream, new ReaderParameters { AssemblyResolver = reResolver }))
                 {
                     // Name.FullName covers name, version, culture and public key token, so a
                     // change to any of them fails this check.
