@@ -1,4 +1,0 @@
-using Mono.Cecil;
-using Mono.Cecil.Cil;
-
-namespace LegacyCompat;
