@@ -929,13 +929,13 @@ public static class RuleEngine
     /// Checks only that the first old-count parameters match in order; any extra trailing
     /// parameters are unconstrained.
     /// </summary>
-    private static bool MatchesOldPrefix(MethodDefinition realCtor, MigrationRule rule)
+    private static bool MatchesOldPrefix(MethodDefinition realMethod, MigrationRule rule)
     {
         int oldCount = rule.OldParamTypeFullNames.Count;
-        if (realCtor.Parameters.Count < oldCount) return false;
+        if (realMethod.Parameters.Count < oldCount) return false;
         for (int i = 0; i < oldCount; i++)
         {
-            if (realCtor.Parameters[i].ParameterType.FullName != rule.OldParamTypeFullNames[i])
+            if (realMethod.Parameters[i].ParameterType.FullName != rule.OldParamTypeFullNames[i])
                 return false;
         }
         return true;
