@@ -151,24 +151,24 @@ namespace LegacyCompat
 
             // The unguarded shape is tried first. Its failure reason is kept because it is the one
             // reported when the guarded shape does not match either.
-            string? FailGuarded = MatchShape(method, gcIndexes[0], guarded: false, rule,
-                out int insertionAtGuarded);
-            if (FailGuarded is null)
+            string? unguardedFailure = MatchShape(method, gcIndexes[0], guarded: false, rule,
+                out int unguardedInsertion);
+            if (unguardedFailure is null)
             {
                 return new Analysis(Outcome.Unguarded,
                     "exact anchor matches; guard absent",
-                    Method: method, InsertionIndex: insertionAtGuarded);
+                    Method: method, InsertionIndex: unguardedInsertion);
             }
             // Same anchor, with every index after `stloc V` shifted by the five guard
             // instructions.
             if (MatchShape(method, gcIndexes[0], guarded: true, rule,
-                    out int insertionAtGuardedPresent) is null)
+                    out int guardedInsertion) is null)
             {
                 return new Analysis(Outcome.AlreadyGuarded,
                     "exact anchor matches; guard present",
-                    Method: method, InsertionIndex: insertionAtGuardedPresent);
+                    Method: method, InsertionIndex: guardedInsertion);
             }
-            return new Analysis(Outcome.Refused, "anchor mismatch — " + FailGuarded, Method: method);
+            return new Analysis(Outcome.Refused, "anchor mismatch — " + unguardedFailure, Method: method);
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace LegacyCompat
             {
                 return "no ldloc before GetComponent";
             }
-            if (((VariableReference)method.Body.Variables[x]).VariableType.FullName != "UnityEngine.GameObject")
+            if (method.Body.Variables[x].VariableType.FullName != "UnityEngine.GameObject")
             {
                 return "receiver local is not a GameObject";
             }
@@ -234,11 +234,11 @@ namespace LegacyCompat
             {
                 return "GetComponent result is not stored to a local";
             }
-            if (((VariableReference)method.Body.Variables[v]).VariableType.FullName != guardType)
+            if (method.Body.Variables[v].VariableType.FullName != guardType)
             {
                 return "stored local is not the component type";
             }
-            if (v > 0xFF)
+            if (v > byte.MaxValue)
             {
                 return "local index does not fit ldloc.s";
             }
@@ -573,8 +573,8 @@ namespace LegacyCompat
                 rule.GuardComponentTypeFullName!)[0];
             // `gc+11` is `stloc V` after `AddComponent`; it names the same slot as the
             // `GetComponent` store, and its local is what the guard loads.
-            var gcResultStore = il[gc + 11];
-            var local = method.Body.Variables[LocalIndex(gcResultStore, load: false)];
+            var addComponentStore = il[gc + 11];
+            var local = method.Body.Variables[LocalIndex(addComponentStore, load: false)];
             var insertionBefore = il[analysis.InsertionIndex];
 
             // Reuses the `op_Inequality` reference already present in the tail's comparison
