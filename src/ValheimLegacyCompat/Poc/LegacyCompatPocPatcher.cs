@@ -38,9 +38,9 @@ namespace ValheimLegacyCompat.Poc
                 DateTime procStart = Process.GetCurrentProcess().StartTime;
                 // The name comes from the process start time, so every call in one run appends to
                 // the same file and each launch gets a new one.
-                string gateFile = Path.Combine(diagRoot, $"initializer_diagnostic_{procStart:yyyyMMdd_HHmmss}.log");
+                string diagFile = Path.Combine(diagRoot, $"initializer_diagnostic_{procStart:yyyyMMdd_HHmmss}.log");
                 string line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] Initialize() entered (invocation #{_initializeCount} this process).{Environment.NewLine}";
-                File.AppendAllText(gateFile, line);
+                File.AppendAllText(diagFile, line);
             }
             catch { }
 

@@ -193,7 +193,7 @@ namespace ValheimLegacyCompat.Poc
         /// Each read gets a new resolver built from the managed, BepInEx assembly and plugin
         /// directories.
         /// </summary>
-        private static DefaultAssemblyResolver BuildSharedResolver()
+        private static DefaultAssemblyResolver BuildResolver()
         {
             return RuleEngine.BuildResolver(Paths.ManagedPath, Paths.BepInExAssemblyDirectory, Paths.PluginPath);
         }
@@ -216,7 +216,7 @@ namespace ValheimLegacyCompat.Poc
             if (_gameModule != null) return _gameModule;
             _gameAssembly = AssemblyDefinition.ReadAssembly(
                 Path.Combine(Paths.ManagedPath, "assembly_valheim.dll"),
-                new ReaderParameters { AssemblyResolver = BuildSharedResolver() });
+                new ReaderParameters { AssemblyResolver = BuildResolver() });
             _gameModule = _gameAssembly.MainModule;
             return _gameModule;
         }
@@ -258,11 +258,9 @@ namespace ValheimLegacyCompat.Poc
 
             try
             {
-                Assembly loaded;
                 // A false result covers both "nothing to fix" and every failure. Either way,
                 // control reaches the final return true.
-                bool transformed = TryTransformAndCache(normalized, callNum, out loaded);
-                if (transformed)
+                if (TryTransformAndCache(normalized, callNum, out Assembly loaded))
                 {
                     __result = loaded;
                     return false; // skip original LoadFile, satisfy the caller with our shadow copy
@@ -286,7 +284,6 @@ namespace ValheimLegacyCompat.Poc
             result = null;
 
             byte[] originalBytes;
-            string originalHash;
             try
             {
                 originalBytes = File.ReadAllBytes(path);
@@ -297,7 +294,7 @@ namespace ValheimLegacyCompat.Poc
                 return false;
             }
             // The hash of the untouched file bytes is one of the three parts of the cache key.
-            originalHash = Sha256Hex(originalBytes);
+            string originalHash = Sha256Hex(originalBytes);
 
             ModuleDefinition gameModule;
             // The game module is the reference point for the first scan, for the rules and for the
@@ -319,7 +316,7 @@ namespace ValheimLegacyCompat.Poc
             {
                 // The assembly is read from the bytes already in memory, so the hash and the
                 // rewrite cover the same content.
-                using (var resolver = BuildSharedResolver())
+                using (var resolver = BuildResolver())
                 using (var inputStream = new MemoryStream(originalBytes))
                 using (var assembly = AssemblyDefinition.ReadAssembly(inputStream, new ReaderParameters { AssemblyResolver = resolver }))
                 {
@@ -327,8 +324,8 @@ namespace ValheimLegacyCompat.Poc
                     // rewritten assembly later.
                     originalIdentity = assembly.Name.FullName;
                     var scanResult = RuleEngine.ScanModule(assembly.MainModule, gameModule);
-                    findings = scanResult.Item1;
-                    harmonyFindings = scanResult.Item2;
+                    findings = scanResult.Findings;
+                    harmonyFindings = scanResult.HarmonyFindings;
 
                     // With no fixable finding the library already matches the current game build,
                     // so it loads unchanged.
@@ -380,7 +377,7 @@ namespace ValheimLegacyCompat.Poc
             {
                 // The written bytes are parsed again as a separate definition. Its identity must
                 // match, and a fresh scan must find nothing fixable, or the copy is discarded.
-                using (var reResolver = BuildSharedResolver())
+                using (var reResolver = BuildResolver())
                 using (var reInputStream = new MemoryStream(transformedBytes))
                 using (var transformed = AssemblyDefinition.ReadAssembly(reInputStream, new ReaderParameters { AssemblyResolver = reResolver }))
                 {
@@ -392,9 +389,7 @@ namespace ValheimLegacyCompat.Poc
                         return false;
                     }
 
-                    var verify = RuleEngine.ScanModule(transformed.MainModule, gameModule);
-                    var stillFixable = verify.Item1;
-                    var stillHarmony = verify.Item2;
+                    var (stillFixable, stillHarmony) = RuleEngine.ScanModule(transformed.MainModule, gameModule);
                     if (RuleEngine.HasFixable(stillFixable, stillHarmony))
                     {
                         var stillIds = RuleEngine.FixableRuleIds(stillFixable, stillHarmony);
@@ -432,15 +427,15 @@ namespace ValheimLegacyCompat.Poc
                 // characters. Because this is shorter than the full hash, the metadata file is
                 // what proves a match.
                 string shortKey = cacheKeyHash.Substring(0, 16);
-                string shaForKey = $"lc-{shortKey}"; // intentionally shorter than a raw sha256 subdirectory name
+                string cacheDirName = $"lc-{shortKey}"; // intentionally shorter than a raw sha256 subdirectory name
 
                 string originalParentDir = Path.GetDirectoryName(path);
                 // This is the folder holding the DLL. For plugins/SomeMod/SomeMod.dll it is
                 // SomeMod, which is recreated under the cache folder.
                 string packageDirName = Path.GetFileName(originalParentDir); // unchanged identity, preserved deliberately
 
-                string shadowDirRoot = Path.Combine(_cacheRootNormalized, shaForKey);
-                string diagMarkerFile = Path.Combine(shadowDirRoot, "cachekey.txt");
+                string shadowDirRoot = Path.Combine(_cacheRootNormalized, cacheDirName);
+                string cacheKeyFile = Path.Combine(shadowDirRoot, "cachekey.txt");
 
                 // Cache-key collision protection, never silently reuse an entry with metadata that
                 // doesn't match the expected key — overwrite only that specific key after
@@ -451,12 +446,12 @@ namespace ValheimLegacyCompat.Poc
                     // just computed. A missing metadata file or any mismatch returns false and
                     // leaves the folder untouched.
                     bool reusable = false;
-                    if (File.Exists(diagMarkerFile))
+                    if (File.Exists(cacheKeyFile))
                     {
-                        string[] existing = File.ReadAllLines(diagMarkerFile);
+                        string[] existing = File.ReadAllLines(cacheKeyFile);
                         // Returns the text after the first "key=" line, so originalHash=abc gives
                         // abc. A missing key gives null, which never equals a hash.
-                        string ExistingValue(string key) => existing.FirstOrDefault(ip => ip.StartsWith(key + "="))?.Substring(key.Length + 1);
+                        string ExistingValue(string key) => existing.FirstOrDefault(line => line.StartsWith(key + "="))?.Substring(key.Length + 1);
                         bool metadataMatches =
                             ExistingValue("originalHash") == originalHash &&
                             ExistingValue("valheimHash") == gameAssemblyHash &&
@@ -464,11 +459,11 @@ namespace ValheimLegacyCompat.Poc
                             ExistingValue("combinedHash") == cacheKeyHash;
                         reusable = metadataMatches;
                         if (!metadataMatches)
-                            Diag($"[Cache #{callNum}] CACHE-KEY COLLISION DETECTED for {shaForKey} — existing metadata does not match. Refusing to touch it.");
+                            Diag($"[Cache #{callNum}] CACHE-KEY COLLISION DETECTED for {cacheDirName} — existing metadata does not match. Refusing to touch it.");
                     }
                     else
                     {
-                        Diag($"[Cache #{callNum}] Existing short-key directory {shaForKey} has no metadata file (foreign/corrupt) — treating as a collision, not reusing.");
+                        Diag($"[Cache #{callNum}] Existing short-key directory {cacheDirName} has no metadata file (foreign/corrupt) — treating as a collision, not reusing.");
                     }
 
                     if (!reusable)
@@ -484,7 +479,7 @@ namespace ValheimLegacyCompat.Poc
 
                 // The lines use the key=value form that ExistingValue reads back, and only the
                 // first four are compared on reuse.
-                var markerWriter = new List<string>
+                var markerLines = new List<string>
                 {
                     $"originalHash={originalHash}",
                     $"valheimHash={gameAssemblyHash}",
@@ -495,7 +490,7 @@ namespace ValheimLegacyCompat.Poc
                     $"transformedHash={transformedHash}",
                     $"sourcePath={path}"
                 };
-                File.WriteAllLines(diagMarkerFile, markerWriter.ToArray());
+                File.WriteAllLines(cacheKeyFile, markerLines);
 
                 // Path-safety check: the source package directory must not lie inside the cache root.
                 if (Path.GetFullPath(originalParentDir).StartsWith(_cacheRootNormalized, StringComparison.OrdinalIgnoreCase))
